@@ -111,6 +111,7 @@ namespace NxtXbox
                 // The snapshot is stretched to fill the 300x300 window regardless of its size.
                 spriteBatch.Draw(SampleImage, new Rectangle(0, 0, 300, 300), Color.White);
                 spriteBatch.End();
+                SampleImage.Dispose();
             }
             catch (System.Exception e) { }
 
@@ -128,21 +129,27 @@ namespace NxtXbox
             try
             {
                 client = new TcpClient();
-                // A connection failure is ignored, leaving the client unconnected, and the object
+                // A connection failure is reported, leaving the client unconnected, and the object
                 // is still created.
                 client.Connect(host, port);
             }
-            catch (System.Exception e) { }
+            catch (System.Exception e) { Console.WriteLine(e.Message); }
         }
 
         public void sendData(String data)
         {
-            // Sending on an unconnected client throws here, out of Update.
+            // Nothing is sent without a bridge; a failed write reports and leaves the client unconnected.
+            if (!client.Connected)
+                return;
             Stream stream = client.GetStream();
             // ASCII encoding turns any non-ASCII character into a question mark.
             ASCIIEncoding asen = new ASCIIEncoding();
             byte[] ba = asen.GetBytes(data);
-            stream.Write(ba, 0, ba.Length);
+            try
+            {
+                stream.Write(ba, 0, ba.Length);
+            }
+            catch (IOException e) { Console.WriteLine(e.Message); }
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -51,6 +52,7 @@ namespace NxtXbox.Tests
             [DllImport(Sdl)] static extern int SDL_JoystickSetVirtualButton(IntPtr joystick, int button, byte value);
 
             public int Frames;
+            public bool Released = true;
             public Color[] Window = new Color[300 * 300];
             IntPtr joystick;
 
@@ -92,6 +94,8 @@ namespace NxtXbox.Tests
             public override void Draw(GameTime gameTime)
             {
                 GraphicsDevice.GetBackBufferData(Window);
+                // The game's sprite batch leaves the snapshot it drew in slot 0.
+                Released &= GraphicsDevice.Textures[0]?.IsDisposed != false;
             }
         }
     }
@@ -109,6 +113,37 @@ namespace NxtXbox.Tests
             Assert.Equal(new[] { "0;0", "100;10", "-34;-3", "0;0" }, collapsed);
         }
 
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void Drive_RunsOnWithoutBridge(bool dropsAfterConnect)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 3000);
+            if (dropsAfterConnect)
+                listener.Start();
+            // A second game cannot run in this process, so the program runs on its own, without a pad.
+            ProcessStartInfo start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "NxtXbox.dll"));
+            start.RedirectStandardOutput = true;
+            using (Process game = Process.Start(start))
+            {
+                if (dropsAfterConnect)
+                {
+                    listener.AcceptTcpClient().Close();
+                    listener.Stop();
+                }
+                int sent = 0, reported = 0;
+                string line;
+                while (sent < 4 && (line = game.StandardOutput.ReadLine()) != null)
+                    if (line.StartsWith("xbox360;"))
+                        sent++;
+                    else
+                        reported++;
+                game.Kill();
+                Assert.Equal(4, sent);
+                Assert.Equal(1, reported);
+            }
+        }
+
         [Fact]
         public void Exit_BackEndsRun()
         {
@@ -123,6 +158,7 @@ namespace NxtXbox.Tests
                 Color c = run.Pad.Window[i], want = GameRun.Colour;
                 Assert.True(Math.Abs(c.R - want.R) + Math.Abs(c.G - want.G) + Math.Abs(c.B - want.B) < 24, c + " at " + i);
             }
+            Assert.True(run.Pad.Released, "a snapshot outlives its frame");
         }
     }
 }
