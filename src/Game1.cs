@@ -143,8 +143,7 @@ namespace NxtXbox
                 return;
             Stream stream = client.GetStream();
             // ASCII encoding turns any non-ASCII character into a question mark.
-            ASCIIEncoding asen = new ASCIIEncoding();
-            byte[] ba = asen.GetBytes(data);
+            byte[] ba = Encoding.ASCII.GetBytes(data);
             try
             {
                 stream.Write(ba, 0, ba.Length);
